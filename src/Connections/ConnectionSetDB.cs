@@ -136,13 +136,13 @@ namespace talnoza.Connections {
         }
 
         /// <summary>
-        /// When raising, this reads Driver.Access.LastException.Exception, so it relies on Driver
-        /// and its LastException being non-null at that point.
+        /// When raising, the access layer's last exception, if one was recorded, follows the text.
         /// </summary>
         private void setError(int code, bool raiseException = false) {
             _lastError = Errors_Table[code-1];
             _lastErrorCode = code;
-            if (raiseException) throw new Exception(Errors_Table[code-1] + "\r\n|" + Driver.Access.LastException.Exception.ToString());
+            Exception last = Driver.Access.LastException.Exception;
+            if (raiseException) throw new Exception(Errors_Table[code-1] + (last == null ? "" : "\r\n|" + last.ToString()));
         }
 
         private void setError() {
@@ -639,9 +639,9 @@ namespace talnoza.Connections {
             ClearError();
             if (Driver == null) setError("El driver no se ha inicializado", true);
             
+            if (!Driver.Manipulation.load(DBApp, "AppName='" + Quote(AppName) + "'", Data.DataModel.loadLevel.Normal)) setError(8, true);
+
             templatePar p = new templatePar();
-            // The parameter is DBApp.sys_pk of the last loaded application; the AppName argument
-            // is not used.
             p.add("App", DBApp.sys_pk);
             return (Driver.Query.scalar("sys_CBE8522E9EEE43CB910491A3D4084A76", p) ?? "").ToString();
         }
