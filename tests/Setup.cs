@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;
+using Npgsql;
 using talnoza.Adapters.PostgreSQL;
 using talnoza.Connections;
 using talnoza.Connections.Adapters;
@@ -40,6 +41,21 @@ namespace talnoza.Tests
 				+ "</port><user>" + Env("PGUSER", "talnoza") + "</user><password>" + Env("PGPASSWORD", "talnoza")
 				+ "</password><database>" + Env("PGDATABASE", "talnoza") + "</database><schema>" + schema + "</schema></settings>";
 			return Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
+		}
+
+		/// <summary>
+		/// Runs SQL on the test server outside the library, for what a test prepares or checks
+		/// </summary>
+		public static object Sql(string sql)
+		{
+			NpgsqlConnectionStringBuilder cnn = new NpgsqlConnectionStringBuilder {
+				Host = Env("PGHOST", "localhost"), Port = int.Parse(Env("PGPORT", "5432")), Username = Env("PGUSER", "talnoza"),
+				Password = Env("PGPASSWORD", "talnoza"), Database = Env("PGDATABASE", "talnoza") };
+			using(NpgsqlConnection c = new NpgsqlConnection(cnn.ConnectionString))
+			{
+				c.Open();
+				using(NpgsqlCommand cmd = new NpgsqlCommand(sql, c)) return cmd.ExecuteScalar();
+			}
 		}
 
 		public static string Dictionary(string folder, params string[] nameAndSql)
