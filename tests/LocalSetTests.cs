@@ -120,6 +120,8 @@ namespace talnoza.Tests
 			Assert.Equal("No se pudo obtener una referencia a la conexión especificada",
 				Assert.Throws<Exception>(() => set.DelConnection("dos@Ventas")).Message);
 			Assert.Equal(12, set.lastErrorCode);
+			Assert.Equal("No existe el nombre de esta conexión",
+				Assert.Throws<Exception>(() => set.SetAsDefault("dos@Ventas")).Message);
 			Assert.StartsWith("No se pudo obtener una referencia a la conexión especificada o el nombre",
 				Assert.Throws<Exception>(() => set.NewEngine("Ventas")).Message);
 			Assert.Equal(14, set.lastErrorCode);
