@@ -32,14 +32,16 @@ namespace talnoza.Tests
 			return Environment.GetEnvironmentVariable(name) ?? value;
 		}
 
+		static readonly string Host = Env("PGHOST", "localhost"), Port = Env("PGPORT", "5432"), User = Env("PGUSER", "talnoza"),
+			Password = Env("PGPASSWORD", "talnoza"), Database = Env("PGDATABASE", "talnoza");
+
 		/// <summary>
 		/// Stored settings (Base64 of the settings XML)
 		/// </summary>
 		public static string Settings(string schema = "")
 		{
-			string xml = "<settings><host>" + Env("PGHOST", "localhost") + "</host><port>" + Env("PGPORT", "5432")
-				+ "</port><user>" + Env("PGUSER", "talnoza") + "</user><password>" + Env("PGPASSWORD", "talnoza")
-				+ "</password><database>" + Env("PGDATABASE", "talnoza") + "</database><schema>" + schema + "</schema></settings>";
+			string xml = "<settings><host>" + Host + "</host><port>" + Port + "</port><user>" + User + "</user><password>" + Password
+				+ "</password><database>" + Database + "</database><schema>" + schema + "</schema></settings>";
 			return Convert.ToBase64String(Encoding.UTF8.GetBytes(xml));
 		}
 
@@ -49,8 +51,7 @@ namespace talnoza.Tests
 		public static object Sql(string sql)
 		{
 			NpgsqlConnectionStringBuilder cnn = new NpgsqlConnectionStringBuilder {
-				Host = Env("PGHOST", "localhost"), Port = int.Parse(Env("PGPORT", "5432")), Username = Env("PGUSER", "talnoza"),
-				Password = Env("PGPASSWORD", "talnoza"), Database = Env("PGDATABASE", "talnoza") };
+				Host = Host, Port = int.Parse(Port), Username = User, Password = Password, Database = Database };
 			using(NpgsqlConnection c = new NpgsqlConnection(cnn.ConnectionString))
 			{
 				c.Open();
