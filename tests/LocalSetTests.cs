@@ -25,6 +25,7 @@ namespace talnoza.Tests
 			CnnRepo.FileName = Path.Combine(dir, "connections.xml");
 
 			Assert.Empty(Manager.Storage.Applications());
+			Assert.Empty(Manager.Storage.EngineTypes());
 			Assert.False(File.Exists(CnnRepo.FileName));
 			Manager.Storage.AddApplication("Ventas", null);
 			Assert.True(File.Exists(CnnRepo.FileName));
@@ -100,6 +101,10 @@ namespace talnoza.Tests
 			Assert.Equal("La firma actual del archivo no coincide con la de la última lectura", e.Message);
 			Assert.Equal(3, set.lastErrorCode);
 			Assert.Equal(new[] { "Ventas", "Compras" }, NewSet().Applications());
+
+			// A save that fails while writing keeps the file as it was.
+			Assert.Throws<Exception>(() => NewSet().AddApplication("Otra\u0001", null));
+			Assert.Equal(new[] { "Ventas", "Compras" }, NewSet().Applications());
 		}
 
 		[Fact]
@@ -115,6 +120,9 @@ namespace talnoza.Tests
 			Assert.Equal("El nombre de la aplicación no se encuentra en el repositorio",
 				Assert.Throws<Exception>(() => set.Connections("Nadie")).Message);
 			Assert.Equal(8, set.lastErrorCode);
+			Assert.Equal("No se pudo importar el diccionario de consultas específico de esta conexión",
+				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "dos", true, "PostgreSQL", "BBBB", Path.Combine(dir, "missing.xml"))).Message);
+			Assert.Equal(new[] { "uno" }, set.Connections("Ventas"));
 			Assert.StartsWith("Ocurrió un error al agregar la nueva conexión",
 				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "UNO", false, "PostgreSQL", "", null)).Message);
 			Assert.Equal("No se pudo obtener una referencia a la conexión especificada",

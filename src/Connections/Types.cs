@@ -320,16 +320,15 @@ namespace talnoza.Connections
 				  if(!Directory.Exists(FileDir)) Directory.CreateDirectory(FileDir);
 				
 				XmlSerializer writer = new XmlSerializer(typeof(Repository));     
-				// The old file is deleted, then recreated with CreateNew and no sharing while it
-				// is written.
-				if(File.Exists(file)) File.Delete(file);
+				// Written first to a temporary file with no sharing, which then replaces the old
+				// one, so a failed write leaves the old file as it was.
+				string tmpfile = file + ".tmp";
 				
-				TextWriter txtfile = new StreamWriter(new FileStream(file, FileMode.CreateNew,
+				using(TextWriter txtfile = new StreamWriter(new FileStream(tmpfile, FileMode.Create,
 				                                                     FileAccess.Write, 
-				                                                     FileShare.None));
-				
-				writer.Serialize(txtfile, Repo);
-				txtfile.Close();                       
+				                                                     FileShare.None)))
+					writer.Serialize(txtfile, Repo);
+				File.Move(tmpfile, file, true);
 			}catch(Exception xcp){
 				this.setError(xcp.Message, false);
 				return false;
@@ -459,7 +458,7 @@ namespace talnoza.Connections
 		public void AddApplication(string AppName, Dictionary<string, string> SQLDictionaries)
 		{
 			this.ClearError();
-			if(string.IsNullOrEmpty(this.RepoFile)) this.setError(3, true);
+			if(string.IsNullOrEmpty(this.RepoFile)) this.setError(7, true);
 			if(this.Repo.Exist(AppName)) this.setError(4, true);
 			
 			AppItem App = new AppItem();
@@ -545,15 +544,15 @@ namespace talnoza.Connections
 			Cnn.Default = Default; Cnn.Name = CnnName; 
 			Cnn.EngineType = EngineType; Cnn.SetXmlSettings(XmlSettings);
 			
-			// The item is already in the in-memory list when the dictionary import runs. An import
-			// failure throws before Save, so the file is not updated.
-			if(!App.Add(Cnn)) this.setError(9, true);
-			
+			// The dictionary is imported before the item joins the in-memory list, so an import
+			// failure throws with the application unchanged.
 			if(!string.IsNullOrEmpty(ConnectionSQLDictionaryFile))
 			{
 				Cnn.SQLDic = this.ImportDic(ConnectionSQLDictionaryFile);
 				if(string.IsNullOrEmpty(Cnn.SQLDic)) setError(10, true);
 			}
+			
+			if(!App.Add(Cnn)) this.setError(9, true);
 			
 			if(!this.Save()) this.setError();
 		}
@@ -568,7 +567,7 @@ namespace talnoza.Connections
 			if(App == null) this.setError(8, true);
 			
 			bool found = false;
-			foreach(CnnItem Cnn in App.Connections){
+			if(App.Connections != null) foreach(CnnItem Cnn in App.Connections){
 				if(Cnn.Name.ToLower() == CnnName.ToLower())
 				{
 					Cnn.SetXmlSettings(XmlSettings);
@@ -691,7 +690,7 @@ namespace talnoza.Connections
 			if(this.Repo == null) this.setError(7, true);
 			HashSet<string> EngineList = new HashSet<string>();
 			
-			foreach(AppItem app in Repo.Applications) if(app.Connections != null)
+			if(Repo.Applications != null) foreach(AppItem app in Repo.Applications) if(app.Connections != null)
 			{
 				foreach(CnnItem Cnn in app.Connections) if(!EngineList.Contains(Cnn.EngineType)) EngineList.Add(Cnn.EngineType);
 			}
@@ -834,7 +833,11 @@ namespace talnoza.Connections
 			
 			if(App != null)
 			{
-				App.SetDictionary(EngineType, this.ImportDic(SQLDicFile));
+				// A given file that cannot be imported raises error 5; only an empty name removes
+				// the dictionary.
+				string dic = this.ImportDic(SQLDicFile);
+				if(!string.IsNullOrEmpty(SQLDicFile) && string.IsNullOrEmpty(dic)) this.setError(5, true);
+				App.SetDictionary(EngineType, dic);
 				if(!this.Save()) this.setError();
 			}else
 			   this.setError(8, true);
