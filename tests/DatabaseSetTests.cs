@@ -54,6 +54,10 @@ namespace talnoza.Tests
 
 			Assert.Equal(0L, Count("CnnDB"));
 			Assert.Equal(new[] { "Ventas" }, Manager.Storage.Applications());
+
+			// Another name for the same connection rebuilds the set from the same dictionary folder.
+			Manager.QNameStorage = "REPO@Repo";
+			Assert.Equal(new[] { "Ventas" }, Manager.Storage.Applications());
 		}
 
 		[Fact]
@@ -74,6 +78,8 @@ namespace talnoza.Tests
 			Assert.Empty(set.DictionariesOf("Compras"));
 
 			set.AddConnection("Ventas", "uno", true, "PostgreSQL", "AAAA", pg);
+			set.AddConnection("Ventas", "dos", false, "Otro", "BBBB", other);
+			Assert.Equal("Otro", Setup.Sql("select d.DicEngine from " + schema + ".DicDB d join " + schema + ".CnnDB c on d.DicFkCnn = c.sys_pk where c.CnnName = 'dos'"));
 			set.DelApplication("Ventas");
 			Assert.Equal(new[] { "Compras" }, set.Applications());
 			Assert.Equal(0L, Count("CnnDB") + Count("DicDB"));
@@ -140,6 +146,8 @@ namespace talnoza.Tests
 				Assert.Throws<Exception>(() => set.Connections("Nadie")).Message);
 			Assert.Equal("El nombre de la aplicación no se encuentra en el repositorio",
 				Assert.Throws<Exception>(() => set.DelApplication("Nadie")).Message);
+			Assert.Equal("El nombre de la aplicación no se encuentra en el repositorio",
+				Assert.Throws<Exception>(() => set.SetDictionary("Nadie", "PostgreSQL", Setup.Dictionary(dir, "q", "select 1"))).Message);
 			Assert.Equal("Ya existe una conexion con el nombre 'uno' para la aplicación 'Ventas'",
 				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "uno", false, "PostgreSQL", "", null)).Message);
 

@@ -155,7 +155,7 @@ namespace talnoza.Connections {
         /// </summary>
         private void setErrAccess(string msg = "",  bool RaiseExeption = false) {
             if (Driver != null)
-                setError(Driver.Access.LastException == null ? msg : Driver.Access.LastException.Exception.Message, RaiseExeption);
+                setError(Driver.Access.LastException?.Exception == null ? msg : Driver.Access.LastException.Exception.Message, RaiseExeption);
         }
 
         #endregion
@@ -315,9 +315,9 @@ namespace talnoza.Connections {
                     p.add("PK", pk);
                     Driver.Query.scalar("sys_4987C7E404CA4D97B00A55A53F5813AE", p);
                 } else {
-                    // The application is loaded into DBApp so the new dictionary can reference it.
-                    // The result of the load is not checked.
-                    Driver.Manipulation.load(DBApp, "AppName='" + Quote(AppName) + "'", Data.DataModel.loadLevel.Normal);
+                    // The application is loaded into DBApp so the new dictionary can reference it;
+                    // an unknown name raises error 8.
+                    if (!Driver.Manipulation.load(DBApp, "AppName='" + Quote(AppName) + "'", Data.DataModel.loadLevel.Normal)) setError(8, true);
                     Data.DataModel.DicDB t = (Data.DataModel.DicDB)Driver.GetEntityObject("DicDB");
                     t.DicEngine = EngineType;
                     t.DicData = File.ReadAllText(SQLDicFile);
@@ -445,9 +445,8 @@ namespace talnoza.Connections {
                 string DataDictionary = File.ReadAllText(ConnectionSQLDictionaryFile);
 
                 Data.DataModel.DicDB d = (Data.DataModel.DicDB)Driver.GetEntityObject("DicDB");
-                // The dictionary is tagged with the repository's own engine name, not with
-                // EngineType.
-                d.DicEngine = Driver.Access.Engine.Name;
+                // The dictionary is tagged with the connection's engine type.
+                d.DicEngine = EngineType;
                 d.DicData = DataDictionary;
                 d.DicFkCnn = c;
                 d.DicFkApp = DBApp;
@@ -560,13 +559,16 @@ namespace talnoza.Connections {
             templatePar p = new templatePar();
             p.add("App", DBApp.sys_pk);
             // Clears the default flag for the application before this connection is marked and
-            // saved. The two steps run without begin or commit, so a failed save can leave the
-            // application with no default.
+            // saved, in one transaction, so a failed save rolls back and keeps the old default.
+            Driver.Manipulation.begin();
             Driver.Query.execute("sys_B1B9012AA79B4BBEBDA6627E7148506D", p);
             
             c.CnnDefault = true;
 
-            if (!Driver.Manipulation.save(c)) setErrAccess("No se logró establecer como predeterminada la conexión '" + Cnn + "' de la aplicación '" + App + "'");
+            if (!Driver.Manipulation.save(c) || !Driver.Manipulation.commit()) {
+                Driver.Manipulation.rollback();
+                setErrAccess("No se logró establecer como predeterminada la conexión '" + Cnn + "' de la aplicación '" + App + "'");
+            }
         }
         #endregion
 

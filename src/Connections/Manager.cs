@@ -114,11 +114,11 @@ namespace talnoza.Connections
 
 			if(!string.IsNullOrEmpty(SqlDicPath))
 			{
-				// Replaces the folder with a file path. For example, folder "dics" and engine name
-				// "X" give "dics/X.xml".
-				SqlDicPath = System.IO.Path.Combine(SqlDicPath, ac.Engine.Name + ".xml");
-				if(File.Exists(SqlDicPath))
-				  ac.Engine.SQLdictionary.sqlAddDictionary(SqlDicPath);
+				// The folder keeps its value. For example, folder "dics" and engine name "X" give
+				// the file "dics/X.xml".
+				string SqlDicFile = System.IO.Path.Combine(SqlDicPath, ac.Engine.Name + ".xml");
+				if(File.Exists(SqlDicFile))
+				  ac.Engine.SQLdictionary.sqlAddDictionary(SqlDicFile);
 			}
 			
 			 // The engine needs at least one query, taken from the repository's dictionary or from
