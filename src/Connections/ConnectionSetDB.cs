@@ -155,7 +155,7 @@ namespace talnoza.Connections {
         /// </summary>
         private void setErrAccess(string msg = "",  bool RaiseExeption = false) {
             if (Driver != null)
-                setError(Driver.Access.LastException?.Exception == null ? msg : Driver.Access.LastException.Exception.Message, RaiseExeption);
+                setError(Driver.Access.LastException.Exception == null ? msg : Driver.Access.LastException.Exception.Message, RaiseExeption);
         }
 
         #endregion
