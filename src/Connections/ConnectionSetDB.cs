@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using system = System;
 
 using System.Collections.Generic;
 using System.Data;
@@ -341,7 +340,7 @@ namespace talnoza.Connections {
             templatePar p = new templatePar();
             p.add("App", AppName);
 
-            DataTable t = (DataTable)Driver.Query.datatable("sys_60E6A953EDF3437BB1D9AAC11474C17C", p);
+            DataTable t = Driver.Query.datatable("sys_60E6A953EDF3437BB1D9AAC11474C17C", p);
             
             Dictionary<string, string> D = new Dictionary<string, string>();
             // A null table and an empty table both return an empty dictionary, never null.
@@ -368,7 +367,7 @@ namespace talnoza.Connections {
             p.add("App", AppName);
             // The cast to int expects the scalar to be null or a boxed int; null falls back to 0,
             // which leads to error 8.
-            int pk = (int)(Driver.Query.scalar("sys_339D3939CA2D4CF19D0D8139A02D9E81", p) ?? (int)0);
+            int pk = (int)(Driver.Query.scalar("sys_339D3939CA2D4CF19D0D8139A02D9E81", p) ?? 0);
 
             if (pk <= 0) setError(8, true);
         
@@ -388,7 +387,7 @@ namespace talnoza.Connections {
 
             if (Driver.Access.LastException.Exception != null) {
                 Driver.Manipulation.rollback();
-                setErrAccess("No se logró eliminar los datos solicitados: " + Driver.Access.LastException.Exception?.ToString());
+                setErrAccess("No se logró eliminar los datos solicitados: " + Driver.Access.LastException.Exception.ToString());
             } else if (!Driver.Manipulation.commit()) {
                 Driver.Manipulation.rollback();
                 setErrAccess("No se logró eliminar los datos solicitados");
@@ -583,7 +582,7 @@ namespace talnoza.Connections {
             if (Driver == null) setError("El driver no se ha inicializado", true);
             
             List<string> L = new List<string>();
-            IDataReader D = (IDataReader)Driver.Query.rowset("sys_5952B004B36542578302C52C03CD5159", null);
+            IDataReader D = Driver.Query.rowset("sys_5952B004B36542578302C52C03CD5159", null);
 
             // The reader is closed only after all rows are read; an exception raised while reading
             // leaves it open.
@@ -605,7 +604,7 @@ namespace talnoza.Connections {
                        
             templatePar p = new templatePar();
             p.add("App", DBApp.sys_pk);
-            IDataReader D = (IDataReader)Driver.Query.rowset("sys_E6C3F266745E4AC08326115120DD905D", p);
+            IDataReader D = Driver.Query.rowset("sys_E6C3F266745E4AC08326115120DD905D", p);
 
             List<string> L = new List<string>();
 
@@ -625,7 +624,7 @@ namespace talnoza.Connections {
             if (Driver == null) setError("El driver no se ha inicializado", true);
 
             List<string> L = new List<string>();
-            IDataReader D = (IDataReader)Driver.Query.rowset("sys_A85387CE9D4349FE9CBA3EA4025EA2B0", null);
+            IDataReader D = Driver.Query.rowset("sys_A85387CE9D4349FE9CBA3EA4025EA2B0", null);
 
             if (D != null) while (D.Read()) L.Add(D[0].ToString());
             if (D != null) D.Close();
@@ -694,7 +693,7 @@ namespace talnoza.Connections {
             
             /*Busca la conexión por su nombre*/
             if(!string.IsNullOrEmpty(Cnn)){
-                D = (DataTable)Driver.Query.datatable("sys_5DC54612A3FD47C7969B282F530A8002", p);
+                D = Driver.Query.datatable("sys_5DC54612A3FD47C7969B282F530A8002", p);
                 if (D != null) {
                     if (D.Rows.Count > 0) {
                         EngineType = D.Rows[0][0].ToString();

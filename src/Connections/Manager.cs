@@ -92,7 +92,7 @@ namespace talnoza.Connections
 				Set.New(RepoFile);
 			}
 			
-			local = (IConnectionSet)Set;
+			local = Set;
 		}
 		
 		
@@ -135,7 +135,7 @@ namespace talnoza.Connections
 			 else if(OnlyStruct)
 			    DB.CreateDataBase("");
 			 
-			 database = (IConnectionSet)DB;
+			 database = DB;
 			 
 			 // Switches to database mode only after the build above succeeds.
 			 TypeConnection = eConnecction.DataBase;
@@ -182,7 +182,7 @@ namespace talnoza.Connections
 				Set.New(file);
 			}
 			
-			return (IConnectionSet)Set;
+			return Set;
 		}
 		
 		/// <summary>
@@ -201,7 +201,7 @@ namespace talnoza.Connections
 			 ConnectionSetDB DB = new ConnectionSetDB(ac);
 			 if(string.IsNullOrEmpty(CfgInterface.urlOpen)) CfgInterface.urlOpen = "http://dev.example";
 
-			 return (IConnectionSet)DB;
+			 return DB;
 			}		
 		
 		

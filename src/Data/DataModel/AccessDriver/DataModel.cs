@@ -35,9 +35,9 @@ namespace talnoza.Data.DataModel.AccessDriver
 
 			// A null access leaves manipulation, query and definition null, but the three entity
 			// names are still registered.
-			objManipulation = access != null ? (Manipulation)access.getDataManipulation(): null;
-			objQuery = access != null ? (Query)access.getDataQuery(): null;
-			objStruct.Definition = access != null ? (Definition)access.getDataDefinition(): null;
+			objManipulation = access != null ? access.getDataManipulation(): null;
+			objQuery = access != null ? access.getDataQuery(): null;
+			objStruct.Definition = access != null ? access.getDataDefinition(): null;
 
 			objAccess = access;
 
@@ -56,7 +56,7 @@ namespace talnoza.Data.DataModel.AccessDriver
 		/// </summary>
 		public object GetEntityObject(string EntityName)
 		{
-			return (Entity)this.objStruct.GetEntityObject(EntityName);
+			return this.objStruct.GetEntityObject(EntityName);
 		}
 	}
 
