@@ -14,10 +14,10 @@ namespace talnoza.Connections
         /// <returns>Devuelve la redirección o el mismo path si no existe ninguna redirección</returns>
         public static string Redir(string path) {
             // A "_dir.redir" file in the folder holds the target path as text.
-            string Redir = Path.Combine(path, "_dir.redir");
+            string RedirFile = Path.Combine(path, "_dir.redir");
 
-            if (File.Exists(Redir)) {
-                string tmp = File.ReadAllText(Redir);
+            if (File.Exists(RedirFile)) {
+                string tmp = File.ReadAllText(RedirFile);
 
                 // The redirect is followed only when the file's trimmed text names an existing
                 // directory, and only one level. A blank or missing target keeps the original
@@ -39,8 +39,7 @@ namespace talnoza.Connections
         /// </summary>
         public static string Talnoza {
             get {
-                string common = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talnoza");
-                return common;
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Talnoza");
             }
         }
 

@@ -484,9 +484,9 @@ namespace talnoza.Connections
 		/// </summary>
 		private string DictionaryFile(string guidfile)
 		{
-			string File = Path.Combine(Path.GetDirectoryName(RepoFile), guidfile);
-			if(System.IO.File.Exists(File))
-				return File;
+			string FilePath = Path.Combine(Path.GetDirectoryName(RepoFile), guidfile);
+			if(File.Exists(FilePath))
+				return FilePath;
 			else
 			   return string.Empty;
 		}
