@@ -124,7 +124,8 @@ namespace talnoza.Tests
 				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "dos", true, "PostgreSQL", "BBBB", Path.Combine(dir, "missing.xml"))).Message);
 			Assert.Equal(new[] { "uno" }, set.Connections("Ventas"));
 			Assert.StartsWith("Ocurrió un error al agregar la nueva conexión",
-				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "UNO", false, "PostgreSQL", "", null)).Message);
+				Assert.Throws<Exception>(() => set.AddConnection("Ventas", "UNO", false, "PostgreSQL", "", Setup.Dictionary(dir, "q", "select 1"))).Message);
+			Assert.Empty(Directory.GetFiles(Path.Combine(dir, "repo"), "*.sqldic"));
 			Assert.Equal("No se pudo obtener una referencia a la conexión especificada",
 				Assert.Throws<Exception>(() => set.DelConnection("dos@Ventas")).Message);
 			Assert.Equal(12, set.lastErrorCode);

@@ -544,8 +544,10 @@ namespace talnoza.Connections
 			Cnn.Default = Default; Cnn.Name = CnnName; 
 			Cnn.EngineType = EngineType; Cnn.SetXmlSettings(XmlSettings);
 			
-			// The dictionary is imported before the item joins the in-memory list, so an import
-			// failure throws with the application unchanged.
+			// A repeated name is refused before the dictionary is copied, and the dictionary is
+			// imported before the item joins the in-memory list, so an import failure throws with
+			// the application unchanged.
+			if(App.Exist(CnnName)) this.setError(9, true);
 			if(!string.IsNullOrEmpty(ConnectionSQLDictionaryFile))
 			{
 				Cnn.SQLDic = this.ImportDic(ConnectionSQLDictionaryFile);
